@@ -28,6 +28,7 @@ namespace BroadServer.Tests
         {
             _server.DestoryInstance();
             _peers.ForEach(peer => peer.Dispose());
+            Directory.Delete(_dir, true);
         }
 
         /// <summary>
