@@ -352,6 +352,8 @@ namespace BroadServer
         public void OnRegister(int userID, short sessionID)
         {
             SvLogger.Debug("OnRegister : UserID = {0}, ServerID = {1}.", userID, sessionID);
+            //服务器网关ip验证
+            if (!_GameServerIp.Equals(GetClientIP((ushort)sessionID))) return;
 
             if (!_chatUserList.ContainsKey(userID))
             {//userId登录
@@ -372,10 +374,11 @@ namespace BroadServer
                             JoinTime = _waitChatUserList[i].RegisterTime,
                             SessionID = _waitChatUserList[i].SessionID
                         };
-                        info.ChannelUserList.Add(_waitChatUserList[i].ChannelName, channelInfo);
+                        info.ChannelUserList.TryAdd(_waitChatUserList[i].ChannelName, channelInfo);
                         SvLogger.Debug("OnJoinChannel Register : SessionID = {0}, UserID = {1}, UserName = {2}, ChannelName = {3}.", channelInfo.SessionID, userID, channelInfo.UserName, _waitChatUserList[i].ChannelName);
                         if (_sidUserIDList.ContainsKey(channelInfo.SessionID)) _sidUserIDList[channelInfo.SessionID] = userID;
                         else _sidUserIDList.Add(channelInfo.SessionID, userID);
+                        _waitChatUserList.RemoveAt(i);
                     }
                 }
             }
@@ -384,6 +387,8 @@ namespace BroadServer
         public void OnUnregister(int userID, short sessionID)
         {
             SvLogger.Debug("OnUnregister : UserID = {0}, ServerID = {1}.", userID, sessionID);
+            //服务器网关ip验证
+            if (!_GameServerIp.Equals(GetClientIP((ushort)sessionID))) return;
 
             if (_chatUserList.ContainsKey(userID))
             {
@@ -468,10 +473,10 @@ namespace BroadServer
             }
             else
             {
-                //清理之前同sessionID的所有的等待登录记录
+                //清理之前同sessionID该频道的等待登录记录
                 for (int i = _waitChatUserList.Count - 1; i >= 0; i--)
                 {
-                    if (_waitChatUserList[i].SessionID == sessionID) _waitChatUserList.RemoveAt(i);
+                    if (_waitChatUserList[i].SessionID == sessionID && _waitChatUserList[i].ChannelName == Name) _waitChatUserList.RemoveAt(i);
                 }
             }
         }
@@ -539,6 +544,7 @@ namespace BroadServer
 
                 {
                     DateTime startTime = DateTime.Now;
+                    exList.Clear();
                     SortedParamTimer.GetInstance().Schedule(exList, PrintMemoryFlux);
                     foreach (Exception ex in exList)
                         SvLogger.Fatal(ex, "SortedParamTimer Schedule Exception: " + ex.Message);
@@ -727,6 +733,10 @@ namespace BroadServer
             }
 
             _RecvBytes += Msg.Length;
+            lock (_clientActives)
+            {
+                _clientActives[id] = GetTime(0);
+            }
 
             try
             {

@@ -151,16 +151,25 @@ namespace BroadServer.Tests
         }
 
         [Fact]
-        public void Register_AdoptsJoinThatCameFirst()
+        public void Register_AdoptsEachJoinThatCameFirst_Once()
         {
             Start();
+            ChatPeer first = Peer(out ConcurrentQueue<string> firstLines);
+            foreach (string request in new[] { "join guild 2 Alice", "join trade 2 Alice", "join world 2 Alice", "leave trade" })
+                first.Send(request);
+            foreach (string channel in new[] { "guild", "trade", "world" })
+                Assert.Equal("JoinChannelResult " + channel + " 0", Next(firstLines));
             Peer(out ConcurrentQueue<string> alice).Send("join world 2 Alice");
             Assert.Equal("JoinChannelResult world 0", Next(alice));
 
             ChatPeer game = Peer(out _);
-            game.Send("register 2");
-            game.Send("chat world 2 hello");
+            foreach (string request in new[] { "register 2", "chat world 2 hello", "chat guild 2 hi", "chat trade 2 sell", "unregister 2", "register 2", "chat world -1 again" })
+                game.Send(request);
             Assert.Equal("ChatMessage world Alice: hello", Next(alice));
+            Assert.Equal("ChatMessage guild Alice: hi", Next(firstLines));
+            PumpUntil(() => false, 300);
+            Assert.Empty(alice);
+            Assert.Empty(firstLines);
         }
 
         [Fact]
@@ -183,15 +192,22 @@ namespace BroadServer.Tests
         }
 
         [Fact]
-        public void Chat_FromAnotherAddressThanTheGameServer_IsDropped()
+        public void GameServerRequests_FromAnotherAddress_AreDropped()
         {
             Start();
             ChatPeer game = WorldWithAliceAndBob(out ConcurrentQueue<string> alice, out _);
-            Peer(out _, "127.0.0.2").Send("chat world -1 forged");
+            Peer(out ConcurrentQueue<string> carol).Send("join world 4 Carol");
+            Assert.Equal("JoinChannelResult world 0", Next(carol));
+            ChatPeer forger = Peer(out _, "127.0.0.2");
+            forger.Send("register 4");
+            forger.Send("unregister 2");
+            forger.Send("chat world -1 forged");
             WaitLog("OnSendChat Fail: UserID = -1, ChannelName = world, Msg = forged,GameServerIp=127.0.0.1,ClientIP=127.0.0.2");
 
             game.Send("chat world -1 real");
             Assert.Equal("ChatMessage world 系统: real", Next(alice));
+            PumpUntil(() => !carol.IsEmpty, 300);
+            Assert.Empty(carol);
         }
 
         [Theory]
