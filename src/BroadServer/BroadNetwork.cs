@@ -104,8 +104,6 @@ namespace BroadServer
 		{
 			lock (_clientActives)
 			{
-				//计时单位(毫秒)
-				DateTime sysTime = GetTime(0);
 				int beginCheckID = _lastTimeOutCheckID + 1;
 				int currCheckNum = 0;
 				int tmpTimeOutKickNum = 0;

@@ -15,7 +15,7 @@ using Xunit;
 namespace BroadServer.Tests
 {
     /// <summary>
-    /// The jobs, each through a BroadNetwork started by InitInstance and pumped here, with ChatPeers on loopback
+    /// What the server does, each part through a BroadNetwork started by InitInstance and pumped here, with ChatPeers on loopback
     /// </summary>
     public class BroadNetworkTests : IDisposable
     {
